@@ -355,7 +355,7 @@ namespace AuthManager
 
                         if (!isVista)
                         {
-                            int index = path.LastIndexOf("\\");
+                            int index = path.LastIndexOf(Path.DirectorySeparatorChar);
                             path = path.Substring(0, index);
                             path += @"\Start Menu\Programs\Security by Contoso\Enroll Fingerprints.lnk";
                         }
