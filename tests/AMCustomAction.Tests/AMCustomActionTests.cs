@@ -42,7 +42,7 @@ namespace AuthManager.Tests
 
         private int Run(string args, bool sensor = false)
         {
-            var info = new ProcessStartInfo("mono",
+            ProcessStartInfo info = new ProcessStartInfo("mono",
                 "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AMCustomAction.exe") + "\" " + args);
             info.UseShellExecute = false;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
