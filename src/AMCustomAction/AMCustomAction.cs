@@ -423,7 +423,7 @@ namespace AuthManager
             {
                 String policy = String.Empty;
                 RegistryKey hklm = Registry.LocalMachine;
-                hklm = hklm.OpenSubKey(@"SOFTWARE\Policies\Contoso Ltd\Authentication Manager", true);
+                hklm = hklm.CreateSubKey(@"SOFTWARE\Policies\Contoso Ltd\Authentication Manager");
                 object val = hklm.GetValue("LocalLogonPolicy");
 
                 if (val != null)

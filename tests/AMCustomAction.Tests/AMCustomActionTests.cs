@@ -138,6 +138,7 @@ namespace AuthManager.Tests
         public void CommitMovesPolicyFromFileOnlyWhenRegistryHasNone()
         {
             const string policyKey = "software/policies/contoso ltd/authentication manager";
+            Directory.Delete(Path.Combine(Registry, "LocalMachine/software"), true);
             WritePolicyFile();
 
             Assert.Equal(0, Run("/Commit"));
@@ -188,11 +189,13 @@ namespace AuthManager.Tests
         }
 
         [Fact]
-        public void MissingPolicyKeyIsLoggedAndCommitGoesOn()
+        public void BrokenPolicyFileIsLoggedAndCommitGoesOn()
         {
-            Directory.Delete(Path.Combine(Registry, "LocalMachine/software"), true);
+            Directory.CreateDirectory(Path.GetDirectoryName(PolicyFile));
+            File.WriteAllText(PolicyFile, "<configuration>");
 
             Assert.Equal(0, Run("/Commit"));
+            Assert.True(File.Exists(PolicyFile));
 
             string log = File.ReadAllText(LogFile);
             Assert.Contains("Exception throw when running PolicyConversion", log);
