@@ -25,10 +25,10 @@ namespace AuthManager
         static string TargetDir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) +
                                         "\\Contoso Ltd\\Authentication Manager\\";
 
-        static string TargetDirLog1 = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) +
+        static string CompanyDataDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) +
                                         "\\Contoso Ltd\\";
 
-        static string TargetDirLog = TargetDirLog1 + "AuthManager\\";
+        static string TargetDirLog = CompanyDataDir + "AuthManager\\";
 
         static string EnrollmentAgentSid = "S-1-5-32-544";
 
@@ -47,8 +47,8 @@ namespace AuthManager
 
             if (args.Length > 0)
             {
-                if (!Directory.Exists(TargetDirLog1))
-                    Directory.CreateDirectory(TargetDirLog1);
+                if (!Directory.Exists(CompanyDataDir))
+                    Directory.CreateDirectory(CompanyDataDir);
                 if (!Directory.Exists(TargetDirLog))
                     Directory.CreateDirectory(TargetDirLog);
 
@@ -436,7 +436,7 @@ namespace AuthManager
                     }
                 }
 
-                string AppConfigFilePath = TargetDirLog1 + @"Authentication Manager\AuthenticationManager.exe.config";
+                string AppConfigFilePath = CompanyDataDir + @"Authentication Manager\AuthenticationManager.exe.config";
                 
                 if (!File.Exists(AppConfigFilePath))
                 {
