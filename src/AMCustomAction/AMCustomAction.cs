@@ -451,8 +451,8 @@ namespace AuthManager
                 {
                     xpathDoc = new XPathDocument(reader);
                 }
-                XPathNavigator xpathNavigagor = xpathDoc.CreateNavigator();
-                XPathNodeIterator appSettings = xpathNavigagor.Select("configuration/appSettings/add");
+                XPathNavigator xpathNavigator = xpathDoc.CreateNavigator();
+                XPathNodeIterator appSettings = xpathNavigator.Select("configuration/appSettings/add");
                 while (appSettings.MoveNext())
                 {
                     string key = appSettings.Current.GetAttribute("key", String.Empty);
